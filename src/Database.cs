@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Threading;
 using MELDADEX.APP.DB;
 using MELDADEX.APP.Common;
-using MELDADEX.APP.Core.Data;
 
 namespace MELDADEX.APP.DB
 {
@@ -89,9 +88,9 @@ namespace MELDADEX.APP.DB
         /// </summary>
         internal SqlDatabaseScope(SqlDatabase db, Boolean shared, SqlDatabaseTranManager manager) : this(db)
         {
-            this.dbtran = database.BeginTransaction(IsolationLevel.ReadCommitted);
+            this.dbtran = database.CreateSqlTransaction(IsolationLevel.ReadCommitted);
             this.dbconn = this.dbtran.Connection;
-            dbScopeType = shared ? SqlDatabaseScopeType.Shared : SqlDatabaseScopeType.Isolated;
+            dbScopeType = shared ? SqlDatabaseScopeType.Shared : SqlDatabaseScopeType.Private;
             this.CreateConnectionKey();
             this.IncreaseUse();
         }
@@ -293,7 +292,7 @@ namespace MELDADEX.APP.DB
 
         internal void OpenConnection()
         {
-            dbconn = database.GetConnection();
+            dbconn = database.CreateSqlConnection();
         }
 
         #endregion Static

@@ -143,7 +143,7 @@ namespace MELDADEX.APP.DB
         {
             get
             {
-                SqlDatabaseScope scope = SqlDatabaseScope.Active(this);
+                SqlDatabaseScope scope = SqlDatabaseScope.GetConnectionKeyRef(this);
 
                 // An active scope for this database takes precedence over the instance fallback.
                 return scope != null ? scope : _scope;
@@ -158,7 +158,7 @@ namespace MELDADEX.APP.DB
         /// 
         public SqlDatabaseConnection CreateConnection()
         {
-            return SqlDatabaseScope.NewConnection(this);
+            return SqlDatabaseScope.OpenConnection(this);
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace MELDADEX.APP.DB
         /// 
         public SqlDatabaseScope CreateScope(bool shared)
         {
-            return SqlDatabaseScope.NewScope(this, shared, SqlDatabaseTranManager.Default);
+            return SqlDatabaseScope.CreateTransaction(this, shared, SqlDatabaseTranManager.Default);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace MELDADEX.APP.DB
         /// 
         public void ReleaseScope()
         {
-            SqlDatabaseScope.ReleaseScope(this);
+            SqlDatabaseScope.Commit(this);
         }
 
         /// <summary>
@@ -295,7 +295,7 @@ namespace MELDADEX.APP.DB
             SqlCommand command = GetSqlCommand(CommandType.StoredProcedure, storedProcedureName);
 
             // Discover the parameeters set the values for each parameter 
-            Cache.SetParameters(command, this);
+            Cache.InitParameterCache(command, this);
 
             // Values are positional and their count must equal the parameter count minus the
             // shift. For example, a command with four parameters takes exactly three values.
@@ -600,6 +600,24 @@ namespace MELDADEX.APP.DB
             return command.ExecuteScalar();
         }
 
+        /// <summary>
+        /// ExecuteScalar
+        /// </summary>
+        /// 
+        public object ExecuteScalar(CommandType commandType, string commandText)
+        {
+            return ExecuteScalar(GetSqlCommand(commandType, commandText));
+        }
+
+        /// <summary>
+        /// ExecuteScalar
+        /// </summary>
+        /// 
+        internal object ExecuteScalar(SqlDatabaseScope scope, CommandType commandType, string commandText)
+        {
+            return ExecuteScalar(scope, GetSqlCommand(commandType, commandText));
+        }
+
         #endregion
 
         #region Section: ExecuteNonQuery
@@ -656,6 +674,24 @@ namespace MELDADEX.APP.DB
         private int DoExecuteNonQuery(SqlCommand command)
         {
             return command.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// ExecuteNonQuery
+        /// </summary>
+        /// 
+        public int ExecuteNonQuery(CommandType commandType, string commandText)
+        {
+            return ExecuteNonQuery(GetSqlCommand(commandType, commandText));
+        }
+
+        /// <summary>
+        /// ExecuteNonQuery
+        /// </summary>
+        /// 
+        internal int ExecuteNonQuery(SqlDatabaseScope scope, CommandType commandType, string commandText)
+        {
+            return ExecuteNonQuery(scope, GetSqlCommand(commandType, commandText));
         }
 
         #endregion
@@ -718,6 +754,24 @@ namespace MELDADEX.APP.DB
         private SqlDataReader DoExecuteReader(SqlCommand command, CommandBehavior behavior)
         {
             return command.ExecuteReader(behavior);
+        }
+
+        /// <summary>
+        /// Executes the reader.
+        /// </summary>
+        /// 
+        public SqlDataReader ExecuteReader(CommandType commandType, string commandText)
+        {
+            return ExecuteReader(GetSqlCommand(commandType, commandText));
+        }
+
+        /// <summary>
+        /// Executes the reader.
+        /// </summary>
+        /// 
+        internal SqlDataReader ExecuteReader(SqlDatabaseScope scope, CommandType commandType, string commandText)
+        {
+            return ExecuteReader(scope, GetSqlCommand(commandType, commandText));
         }
         #endregion
 
@@ -950,14 +1004,14 @@ namespace MELDADEX.APP.DB
         {
             // Cache is static, so this clears cached parameters for every SqlDatabase instance,
             // not only this one.
-            Cache.Clear();
+            Cache.Close();
         }
 
         /// <summary>
         /// Cache
         /// </summary>
         /// 
-        private static ParameterCache Cache = new ParameterCache();
+        private static SqlStringCommandHelper Cache = new SqlStringCommandHelper();
 
         #endregion
 

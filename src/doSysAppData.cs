@@ -6,7 +6,6 @@ using System.Data;
 
 using MELDADEX.APP.Common;
 using MELDADEX.APP.Core;
-using MELDADEX.APP.Core.Resources;
 
 namespace MELDADEX.APP.DB {
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using MELDADEX.APP.Core.Data;
 
 namespace MELDADEX.APP.DB
 {
@@ -56,7 +55,7 @@ namespace MELDADEX.APP.DB
         /// </summary>
         public override Boolean Cacheable
         {
-            get { return insertsql != null || updatesql != null || updatesql != null; }
+            get { return insertsql != null || updatesql != null || deletesql != null; }
         }
 
         #endregion
@@ -151,13 +150,11 @@ namespace MELDADEX.APP.DB
                 throw new ArgumentNullException("record");
             }
 
-            // NewSaved and NewUnsaved both insert, and Modified updates. Any other state writes
-            // nothing.
+            // Added inserts, and Modified updates. Any other state writes nothing.
             DataRecState state = dor.RecState;
             switch (state)
             {
-                case DataRecState.NewSaved:
-                case DataRecState.NewUnsaved:
+                case DataRecState.Added:
                     {
                         InsertRecord(scope, dor);
                         break;

@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using MELDADEX.APP.Core.Data;
 
 namespace MELDADEX.APP.DB
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using MELDADEX.APP.Common;
 using MELDADEX.APP.Core;
-using MELDADEX.APP.Core.Resources;
 
 namespace MELDADEX.APP.DB {
 

@@ -1,8 +1,6 @@
 using System;
 using System.Data.SqlClient;
-using MELDADEX.APP.Core.Data;
 
-using MELDADEX.APP.Core.Shared.Extensions;
 
 namespace MELDADEX.APP.DB
 {    
