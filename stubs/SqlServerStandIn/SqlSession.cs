@@ -314,18 +314,18 @@ namespace SqlServerStandIn
             ColumnKind kind;
             if (Enum.TryParse(declared, false, out kind)) return kind;
 
-            switch (declared)
+            switch (declared == null ? null : declared.ToLowerInvariant())
             {
                 case "int": return ColumnKind.Int;
                 case "bigint": return ColumnKind.BigInt;
                 case "smallint": return ColumnKind.SmallInt;
                 case "tinyint": return ColumnKind.TinyInt;
                 case "bit": return ColumnKind.Bit;
-                case "float": case "real": return ColumnKind.Float;
+                case "float": case "double": return ColumnKind.Float;
                 case "datetime": case "smalldatetime": case "date": case "datetime2": return ColumnKind.DateTime;
                 case "decimal": case "numeric": case "money": case "smallmoney": return ColumnKind.Decimal;
                 case "timestamp": case "rowversion": case "binary": case "varbinary": case "image": return ColumnKind.Binary;
-                case "INTEGER": case "REAL": case "TEXT": case "BLOB": case null: case "": break;
+                case "integer": case "real": case "text": case "blob": case null: case "": break;
                 default: return ColumnKind.Text;
             }
 
