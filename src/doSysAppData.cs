@@ -72,9 +72,9 @@ public class doSysAppData : doBase {
 
      }
 
-     // Only this ID returns the AppData rows. Every other path drops them and returns caption rows
-     // instead.
-     if (ID == 901000002)
+     // Without a caption query (every ID but 101100003-5) the AppData rows are returned. The
+     // caption IDs drop them and return caption rows instead.
+     if (cmdReadList == null)
      {
          return list.ToArray();
      }
@@ -92,6 +92,8 @@ public class doSysAppData : doBase {
 
          }
      }
+     // Cleared as well, so that the next call rebuilds the AppData query.
+     cmdReadList = null;
     return list.ToArray();
     }
 
