@@ -14,7 +14,7 @@ namespace SqlServerStandIn
         private const string CatalogViews = @"
 CREATE TEMP VIEW sysobjects AS
   SELECT rowid AS id, name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type FROM main.sqlite_master
-    WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite_%'
+    WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite_%' AND name <> 'standin_procedures'
   UNION ALL SELECT -rowid, name, 'U' FROM temp.sqlite_temp_master WHERE type = 'table';
 CREATE TEMP VIEW information_schema_tables AS
   SELECT 'main' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME,
@@ -92,19 +92,152 @@ CREATE TEMP VIEW sysindexkeys AS
             return value;
         }
 
+        private const string ProcedureTable = "standin_procedures";
+
+        /// <summary>CREATE PROCEDURE name @p type [= default] [OUTPUT], ... AS body: kept in the database.</summary>
         private void CreateProcedure(List<Tok> t)
         {
-            throw new SqlError(50000, "CREATE PROCEDURE is not supported by the stand-in.");
+            int i = 2;
+            while (i + 1 < t.Count && t[i + 1].IsSym(".")) i += 2;
+            string name = t[i].Text;
+            int body = t.FindIndex(i, k => k.Is("AS"));
+            if (body < 0) throw new SqlError(156, "Incorrect syntax near the keyword 'PROCEDURE'.");
+            int first = i + 1, last = body;
+            if (first < last && t[first].IsSym("(")) { first++; last--; }
+
+            Query("CREATE TABLE IF NOT EXISTS " + ProcedureTable + " (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", false);
+            using (SqliteCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "INSERT INTO " + ProcedureTable + " VALUES (@n, @p, @b)";
+                cmd.Parameters.AddWithValue("@n", name);
+                cmd.Parameters.AddWithValue("@p", first < last ? text.Substring(t[first].Pos, (last < t.Count ? t[last].Pos : text.Length) - t[first].Pos) : "");
+                cmd.Parameters.AddWithValue("@b", body + 1 < t.Count ? text.Substring(t[body + 1].Pos) : "");
+                cmd.ExecuteNonQuery();
+            }
         }
 
         private void ExecStatement(List<Tok> t, List<StatementResult> results)
         {
-            throw new SqlError(2812, "Could not find stored procedure '" + (t.Count > 1 ? t[1].Text : "") + "'.");
+            throw new SqlError(2812, "EXEC is not supported by the stand-in; call '" + (t.Count > 1 ? t[1].Text : "") + "' through RPC.");
         }
 
+        /// <summary>A declared parameter: name, type tokens, default tokens, OUTPUT.</summary>
+        private class ProcParam
+        {
+            public string Name;
+            public List<Tok> Type = new List<Tok>();
+            public List<Tok> Default;
+            public bool Output;
+        }
+
+        private static List<ProcParam> ParseParameters(string declaration)
+        {
+            List<ProcParam> list = new List<ProcParam>();
+            List<Tok> toks = SqlText.Tokenize(declaration);
+            if (toks.Count > 0 && toks[0].IsSym("(")) toks = toks.GetRange(1, SqlText.Close(toks, 0) - 1);
+            foreach (List<Tok> part in SqlText.SplitCommas(toks))
+            {
+                if (part.Count == 0) continue;
+                ProcParam p = new ProcParam { Name = part[0].Text };
+                int k = 1;
+                if (k < part.Count && part[k].Is("AS")) k++;
+                for (; k < part.Count && !part[k].IsSym("=") && !part[k].Is("OUTPUT") && !part[k].Is("OUT"); k++) p.Type.Add(part[k]);
+                if (k < part.Count && part[k].IsSym("="))
+                {
+                    int end = part.FindIndex(k, x => x.Is("OUTPUT") || x.Is("OUT"));
+                    p.Default = part.GetRange(k + 1, (end < 0 ? part.Count : end) - k - 1);
+                }
+                p.Output = part.Any(x => x.Is("OUTPUT") || x.Is("OUT"));
+                list.Add(p);
+            }
+            return list;
+        }
+
+        private string[] FindProcedure(string name)
+        {
+            Query("CREATE TABLE IF NOT EXISTS " + ProcedureTable + " (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", false);
+            using (SqliteCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT parameters, body FROM " + ProcedureTable + " WHERE name = @n";
+                cmd.Parameters.AddWithValue("@n", name);
+                using (SqliteDataReader r = cmd.ExecuteReader())
+                    return r.Read() ? new[] { r.GetString(0), r.GetString(1) } : null;
+            }
+        }
+
+        /// <summary>Runs a procedure called by name (RPC); returns its RETURN status.</summary>
         public int ExecuteProcedure(string name, List<SqlParam> parameters, List<StatementResult> results)
         {
-            throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
+            string proc = ObjectName(name);
+            if (proc.Equals("sp_procedure_params_100_managed", StringComparison.OrdinalIgnoreCase))
+            {
+                SqlParam p = parameters.FirstOrDefault(x => x.Name.Equals("@procedure_name", StringComparison.OrdinalIgnoreCase));
+                results.Add(DescribeProcedure(p == null ? "" : Convert.ToString(p.Value)));
+                return 0;
+            }
+
+            string[] found = FindProcedure(proc);
+            if (found == null) throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
+
+            text = found[1];
+            vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
+            foreach (ProcParam d in ParseParameters(found[0]))
+            {
+                SqlParam given = parameters.FirstOrDefault(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
+                Variable v = new Variable { Type = d.Type[0].Text.ToLowerInvariant() };
+                if (given != null) v.Value = given.Value;
+                else if (d.Default != null) v.Value = Scalar(Rewrite(d.Default));
+                else if (!d.Output) throw new SqlError(201, "Procedure or function '" + proc + "' expects parameter '" + d.Name + "', which was not supplied.");
+                vars[d.Name] = v;
+            }
+            try
+            {
+                foreach (Stmt s in SqlText.Parse(SqlText.Tokenize(text)))
+                    Run(s, results);
+            }
+            catch (ReturnSignal r)
+            {
+                return r.Status;
+            }
+            catch (SqliteException e)
+            {
+                throw new SqlError(50000 + e.SqliteErrorCode, e.Message);
+            }
+            return 0;
+        }
+
+        /// <summary>The parameter description SqlCommandBuilder.DeriveParameters reads.</summary>
+        private StatementResult DescribeProcedure(string name)
+        {
+            StatementResult r = new StatementResult { Rows = new List<object[]>(), HasCount = true, Command = 0xC1 };
+            r.Columns = new[]
+            {
+                new Column("PARAMETER_NAME", ColumnKind.Text), new Column("PARAMETER_TYPE", ColumnKind.SmallInt),
+                new Column("MANAGED_DATA_TYPE", ColumnKind.SmallInt), new Column("CHARACTER_MAXIMUM_LENGTH", ColumnKind.Int),
+                new Column("NUMERIC_PRECISION", ColumnKind.SmallInt), new Column("NUMERIC_SCALE", ColumnKind.SmallInt),
+                new Column("SS_DATETIME_PRECISION", ColumnKind.SmallInt)
+            };
+            string[] found = FindProcedure(ObjectName(name));
+            if (found == null) return r;
+
+            r.Rows.Add(new object[] { "@RETURN_VALUE", 4L, 8L, DBNull.Value, 10L, 0L, DBNull.Value });
+            foreach (ProcParam p in ParseParameters(found[0]))
+            {
+                string type = p.Type[0].Text.ToLowerInvariant();
+                List<Tok> args = p.Type.Where(k => k.Kind == TokKind.Num || k.Is("max")).ToList();
+                // SqlDbType numbers 0 to 22 by name; 23 (Variant) for others
+                string[] names = { "bigint", "binary", "bit", "char", "datetime", "decimal", "float", "image", "int", "money", "nchar", "ntext",
+                    "nvarchar", "real", "uniqueidentifier", "smalldatetime", "smallint", "smallmoney", "text", "timestamp", "tinyint", "varbinary", "varchar" };
+                int index = Array.IndexOf(names, type == "numeric" ? "decimal" : type == "rowversion" ? "timestamp" : type);
+                bool sized = index >= 0 && (type.Contains("char") || type.Contains("binary"));
+                object length = !sized ? (object)DBNull.Value : args.Count == 0 ? 1L : args[0].Is("max") ? 0L : long.Parse(args[0].Text, CultureInfo.InvariantCulture);
+                bool dec = type == "decimal" || type == "numeric";
+                r.Rows.Add(new object[] { p.Name, p.Output ? 2L : 1L, (long)(index < 0 ? 23 : index), length,
+                    dec ? (args.Count > 0 ? long.Parse(args[0].Text, CultureInfo.InvariantCulture) : 18L) : (object)DBNull.Value,
+                    dec ? (args.Count > 1 ? long.Parse(args[1].Text, CultureInfo.InvariantCulture) : 0L) : (object)DBNull.Value, DBNull.Value });
+            }
+            r.Count = r.Rows.Count;
+            return r;
         }
     }
 }

@@ -38,6 +38,8 @@ namespace SqlServerStandIn
         private byte[] descriptor = new byte[0];
         private int rowCount;
         private Dictionary<string, Variable> vars = new Dictionary<string, Variable>();
+        /// <summary>The text of the request (or procedure body) being run.</summary>
+        private string text;
 
         public SqlSession(StandInServer server, string login, string database)
         {
@@ -114,6 +116,7 @@ namespace SqlServerStandIn
         /// <summary>Runs a batch; its parameters are its first variables.</summary>
         public void Execute(string text, List<SqlParam> parameters, List<StatementResult> results)
         {
+            this.text = text;
             vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
             foreach (SqlParam p in parameters)
                 vars[p.Name] = new Variable { Type = p.Kind.ToString(), Value = p.Value };

@@ -12,6 +12,8 @@ namespace SqlServerStandIn
     {
         public TokKind Kind;
         public string Text;
+        /// <summary>Where the token starts in the request's text.</summary>
+        public int Pos;
 
         public Tok(TokKind kind, string text)
         {
@@ -69,18 +71,26 @@ namespace SqlServerStandIn
             int i = 0, n = s.Length;
             while (i < n)
             {
+                int count = list.Count, at = i;
+                Step();
+                if (list.Count > count) list[count].Pos = at;
+            }
+            return list;
+
+            void Step()
+            {
                 char c = s[i];
-                if (char.IsWhiteSpace(c)) { i++; continue; }
+                if (char.IsWhiteSpace(c)) { i++; return; }
                 if (c == '-' && i + 1 < n && s[i + 1] == '-')
                 {
                     while (i < n && s[i] != '\n') i++;
-                    continue;
+                    return;
                 }
                 if (c == '/' && i + 1 < n && s[i + 1] == '*')
                 {
                     int end = s.IndexOf("*/", i + 2, StringComparison.Ordinal);
                     i = end < 0 ? n : end + 2;
-                    continue;
+                    return;
                 }
                 if ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\'') { i++; c = '\''; }
                 if (c == '\'')
@@ -98,7 +108,7 @@ namespace SqlServerStandIn
                         sb.Append(s[i++]);
                     }
                     list.Add(new Tok(TokKind.Str, sb.ToString()));
-                    continue;
+                    return;
                 }
                 if (c == '[' || c == '"')
                 {
@@ -116,7 +126,7 @@ namespace SqlServerStandIn
                         sb.Append(s[i++]);
                     }
                     list.Add(new Tok(TokKind.Name, sb.ToString()));
-                    continue;
+                    return;
                 }
                 if (c == '0' && i + 1 < n && (s[i + 1] == 'x' || s[i + 1] == 'X'))
                 {
@@ -124,7 +134,7 @@ namespace SqlServerStandIn
                     while (i < n && Uri.IsHexDigit(s[i])) i++;
                     string hex = s.Substring(start, i - start);
                     list.Add(new Tok(TokKind.Blob, hex.Length % 2 == 1 ? "0" + hex : hex));
-                    continue;
+                    return;
                 }
                 if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
                 {
@@ -136,7 +146,7 @@ namespace SqlServerStandIn
                         while (i < n && char.IsDigit(s[i])) i++;
                     }
                     list.Add(new Tok(TokKind.Num, s.Substring(start, i - start)));
-                    continue;
+                    return;
                 }
                 if (c == '@' || c == '#' || char.IsLetter(c) || c == '_')
                 {
@@ -144,19 +154,18 @@ namespace SqlServerStandIn
                     while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '@' || s[i] == '#' || s[i] == '$')) i++;
                     string word = s.Substring(start, i - start);
                     list.Add(new Tok(c == '@' ? TokKind.Var : c == '#' ? TokKind.Temp : TokKind.Word, word));
-                    continue;
+                    return;
                 }
                 string two = i + 1 < n ? s.Substring(i, 2) : null;
                 if (two == "<>" || two == "<=" || two == ">=" || two == "!=" || two == "||" || two == "!<" || two == "!>")
                 {
                     list.Add(new Tok(TokKind.Sym, two));
                     i += 2;
-                    continue;
+                    return;
                 }
                 list.Add(new Tok(TokKind.Sym, c.ToString()));
                 i++;
-            }
-            return list;
+                        }
         }
 
         public static List<Stmt> Parse(List<Tok> t)
