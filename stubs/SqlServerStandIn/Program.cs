@@ -9,7 +9,8 @@ namespace SqlServerStandIn
     public static class Program
     {
         /// <summary>
-        /// --port (default 1433), --data (folder of database files), --owner (logins owning the databases, default sa).
+        /// --port (default 1433), --data (folder of database files), --owner (logins owning the databases, default sa),
+        /// --instance (instance name the browser on UDP 1434 answers for, default STANDIN).
         /// </summary>
         public static int Main(string[] args)
         {
@@ -21,6 +22,7 @@ namespace SqlServerStandIn
                     case "--port": options.Port = int.Parse(args[i + 1]); break;
                     case "--data": options.DataFolder = args[i + 1]; break;
                     case "--owner": options.Owners = args[i + 1].Split(','); break;
+                    case "--instance": options.Instance = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown setting " + args[i]); return 2;
                 }
             }

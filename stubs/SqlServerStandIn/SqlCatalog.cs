@@ -30,6 +30,26 @@ CREATE TEMP VIEW sysindexkeys AS
   UNION ALL SELECT m.rowid, 2 + il.seq, ii.cid + 1, ii.seqno + 1 FROM main.sqlite_master m, pragma_index_list(m.name) il, pragma_index_info(il.name) ii
     WHERE m.type = 'table';";
 
+        /// <summary>master..sysdatabases: the database files of the data folder, as a temp table.</summary>
+        private void ListDatabases()
+        {
+            Query("CREATE TEMP TABLE IF NOT EXISTS sysdatabases (name nvarchar COLLATE NOCASE, dbid int, crdate datetime)", false);
+            Query("DELETE FROM temp.sysdatabases", false);
+            string[] files = System.IO.Directory.GetFiles(server.Options.DataFolder, "*.db");
+            Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < files.Length; i++)
+            {
+                using (SqliteCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "INSERT INTO temp.sysdatabases VALUES (@n, @i, @d)";
+                    cmd.Parameters.AddWithValue("@n", System.IO.Path.GetFileNameWithoutExtension(files[i]));
+                    cmd.Parameters.AddWithValue("@i", i + 1);
+                    cmd.Parameters.AddWithValue("@d", TdsReader.DateText(System.IO.File.GetCreationTime(files[i])));
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+
         private bool IsOwner
         {
             get { return server.Options.Owners.Contains(login, StringComparer.OrdinalIgnoreCase); }

@@ -208,6 +208,7 @@ namespace SqlServerStandIn
                 return;
             }
 
+            if (t.Any(k => k.Is("sysdatabases"))) ListDatabases();
             StatementResult r = Query(Rewrite(t), true, SelectVariableTypes(t));
             if (r.Columns != null || first.Is("INSERT") || first.Is("UPDATE") || first.Is("DELETE"))
             {

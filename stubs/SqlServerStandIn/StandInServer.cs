@@ -1,9 +1,11 @@
 // SQL Server stand-in (see Program.cs): the TCP listener and its settings.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace SqlServerStandIn
@@ -13,6 +15,8 @@ namespace SqlServerStandIn
         public int Port = 1433;
         public string DataFolder = "data";
         public string[] Owners = { "sa" };
+        /// <summary>Instance name the SQL Server browser answer (UDP 1434) gives.</summary>
+        public string Instance = "STANDIN";
         /// <summary>Version reported at login and by SERVERPROPERTY('productversion').</summary>
         public Version Version = new Version(9, 0, 1399, 6);
     }
@@ -23,7 +27,9 @@ namespace SqlServerStandIn
     public sealed class StandInServer : IDisposable
     {
         private readonly StandInOptions options;
+        private const int BrowserPort = 1434;
         private TcpListener listener;
+        private UdpClient browser;
         private readonly List<TdsSession> sessions = new List<TdsSession>();
         private int nextSpid = 51;
 
@@ -43,6 +49,47 @@ namespace SqlServerStandIn
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             new Thread(AcceptLoop) { IsBackground = true, Name = "tds-accept" }.Start();
+
+            try
+            {
+                browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, BrowserPort));
+                new Thread(BrowserLoop) { IsBackground = true, Name = "ssrp" }.Start();
+            }
+            catch (SocketException e)
+            {
+                Console.Error.WriteLine("SQL Server browser (UDP " + BrowserPort + ") not answered: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// SSRP (MC-SQLR): CLNT_BCAST_EX/CLNT_UCAST_EX list this instance, CLNT_UCAST_INST answers for
+        /// its instance name; the answer is SVR_RESP with server, instance, version and TCP port.
+        /// </summary>
+        private void BrowserLoop()
+        {
+            Version v = options.Version;
+            string answer = "ServerName;" + Environment.MachineName + ";InstanceName;" + options.Instance + ";IsClustered;No;Version;"
+                + string.Format(CultureInfo.InvariantCulture, "{0}.{1:00}.{2}.{3:00}", v.Major, v.Minor, v.Build, v.Revision) + ";tcp;" + Port + ";;";
+            byte[] data = Encoding.ASCII.GetBytes(answer);
+            byte[] response = new byte[data.Length + 3];
+            response[0] = 0x05;
+            response[1] = (byte)data.Length;
+            response[2] = (byte)(data.Length >> 8);
+            Buffer.BlockCopy(data, 0, response, 3, data.Length);
+
+            while (true)
+            {
+                IPEndPoint from = null;
+                byte[] request;
+                try { request = browser.Receive(ref from); }
+                catch (SocketException) { continue; }
+                catch (ObjectDisposedException) { return; }
+                if (request.Length == 0) continue;
+
+                bool listAll = request[0] == 0x02 || request[0] == 0x03;
+                bool mine = request[0] == 0x04 && string.Equals(Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0'), options.Instance, StringComparison.OrdinalIgnoreCase);
+                if (listAll || mine) browser.Send(response, response.Length, from);
+            }
         }
 
         private void AcceptLoop()
@@ -78,6 +125,7 @@ namespace SqlServerStandIn
         public void Dispose()
         {
             if (listener != null) listener.Stop();
+            if (browser != null) browser.Close();
             lock (sessions)
             {
                 foreach (TdsSession s in sessions) s.Close();
