@@ -39,7 +39,6 @@ namespace MELDADEX.APP.Common
 			public DateTime Added;
 		}
 
-		private string m_Name;
 		private int m_Size;
 		private TimeSpan m_Life;
 		/// <summary>
@@ -52,17 +51,8 @@ namespace MELDADEX.APP.Common
 		/// </summary>
 		public MiniCache(string name, int size, int minutes)
 		{
-			m_Name = name;
 			m_Size = size;
 			m_Life = TimeSpan.FromMinutes(minutes);
-		}
-
-		/// <summary>
-		/// cache name.
-		/// </summary>
-		public string Name
-		{
-			get { return m_Name; }
 		}
 
 		/// <summary>

@@ -63,8 +63,7 @@ CREATE TEMP VIEW sysindexkeys AS
                 cmd.ExecuteNonQuery();
             }
             c.CreateFunction("current_user", () => IsOwner ? "dbo" : login, false);
-            c.CreateFunction<string, long>("is_rolemember", role =>
-                string.Equals(role, "public", StringComparison.OrdinalIgnoreCase) || (IsOwner && string.Equals(role, "db_owner", StringComparison.OrdinalIgnoreCase)) ? 1 : 0, false);
+            c.CreateFunction<string, long>("is_rolemember", role => IsOwner && string.Equals(role, "db_owner", StringComparison.OrdinalIgnoreCase) ? 1 : 0, false);
             c.CreateFunction<string, object>("serverproperty", name =>
             {
                 Version v = server.Options.Version;
@@ -107,9 +106,7 @@ CREATE TEMP VIEW sysindexkeys AS
             object found = XDocument.Parse(xml).XPathEvaluate(xpath);
             object node = found is IEnumerable<object> ? ((IEnumerable<object>)found).FirstOrDefault() : found;
             string value = node is XElement ? ((XElement)node).Value : node is XAttribute ? ((XAttribute)node).Value : node == null ? null : Convert.ToString(node, CultureInfo.InvariantCulture);
-            if (value == null) return DBNull.Value;
-            if (type.StartsWith("int", StringComparison.OrdinalIgnoreCase) || type.StartsWith("bigint", StringComparison.OrdinalIgnoreCase)) return long.Parse(value, CultureInfo.InvariantCulture);
-            return value;
+            return value ?? (object)DBNull.Value;
         }
 
         private const string ProcedureTable = "standin_procedures";
@@ -134,11 +131,6 @@ CREATE TEMP VIEW sysindexkeys AS
                 cmd.Parameters.AddWithValue("@b", body + 1 < t.Count ? text.Substring(t[body + 1].Pos) : "");
                 cmd.ExecuteNonQuery();
             }
-        }
-
-        private void ExecStatement(List<Tok> t, List<StatementResult> results)
-        {
-            throw new SqlError(2812, "EXEC is not supported by the stand-in; call '" + (t.Count > 1 ? t[1].Text : "") + "' through RPC.");
         }
 
         /// <summary>A declared parameter: name, type tokens, default tokens, OUTPUT.</summary>

@@ -13,14 +13,8 @@ namespace SqlServerStandIn
         {
             "nvarchar", "varchar", "nchar", "char", "ntext", "text", "xml", "sysname", "uniqueidentifier"
         };
-        private static readonly HashSet<string> StringFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "QUOTENAME", "LTRIM", "RTRIM", "UPPER", "LOWER", "SUBSTRING", "REPLACE", "LEFT", "RIGHT", "STR"
-        };
-        private static readonly HashSet<string> TableHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "SERIALIZABLE", "INDEX", "NOLOCK", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "READPAST", "TABLOCK", "TABLOCKX", "READCOMMITTED"
-        };
+        private static readonly HashSet<string> StringFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "QUOTENAME" };
+        private static readonly HashSet<string> TableHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "SERIALIZABLE", "INDEX" };
 
         /// <summary>T-SQL tokens as SQLite text.</summary>
         private string Rewrite(List<Tok> source)
@@ -56,15 +50,10 @@ namespace SqlServerStandIn
                     continue;
                 }
                 if (k.Is("ISNULL")) t[i] = new Tok(TokKind.Word, "IFNULL");
-                else if (k.Is("LEN")) t[i] = new Tok(TokKind.Word, "length");
-                else if (k.Is("SCOPE_IDENTITY") || k.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
-                {
-                    t[i] = new Tok(TokKind.Word, "last_insert_rowid");
-                    if (k.Kind == TokKind.Var) t.InsertRange(i + 1, new[] { new Tok(TokKind.Sym, "("), new Tok(TokKind.Sym, ")") });
-                }
+                else if (k.Is("SCOPE_IDENTITY")) t[i] = new Tok(TokKind.Word, "last_insert_rowid");
                 else if (k.Is("CURRENT_USER") && !(i + 1 < t.Count && t[i + 1].IsSym("(")))
                     t.InsertRange(i + 1, new[] { new Tok(TokKind.Sym, "("), new Tok(TokKind.Sym, ")") });
-                else if ((k.Is("DATEDIFF") || k.Is("DATEADD") || k.Is("DATEPART")) && i + 2 < t.Count && t[i + 1].IsSym("(") && t[i + 2].Kind == TokKind.Word)
+                else if (k.Is("DATEDIFF") && i + 2 < t.Count && t[i + 1].IsSym("(") && t[i + 2].Kind == TokKind.Word)
                     t[i + 2] = new Tok(TokKind.Str, t[i + 2].Text.ToLowerInvariant());
                 else if (k.IsSym("+") && (IsString(t, i - 1, false) || IsString(t, i + 1, true)))
                     t[i] = new Tok(TokKind.Sym, "||");

@@ -177,7 +177,6 @@ namespace SqlServerStandIn
                     rowCount = Convert.ToInt32(Scalar(Rewrite(t.GetRange(2, t.Count - 2))), CultureInfo.InvariantCulture);
                 return;
             }
-            if (first.Is("PRINT") || first.Is("USE")) return;
             if (first.Is("TRUNCATE"))
             {
                 Query("DELETE FROM " + Rewrite(t.GetRange(2, t.Count - 2)), false);
@@ -191,11 +190,6 @@ namespace SqlServerStandIn
             if (first.Is("CREATE") && t.Count > 1 && (t[1].Is("PROC") || t[1].Is("PROCEDURE")))
             {
                 CreateProcedure(t);
-                return;
-            }
-            if (first.Is("EXEC") || first.Is("EXECUTE"))
-            {
-                ExecStatement(t, results);
                 return;
             }
             if (first.Is("RETURN"))

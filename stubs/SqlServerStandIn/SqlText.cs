@@ -6,7 +6,7 @@ using System.Text;
 
 namespace SqlServerStandIn
 {
-    public enum TokKind { Word, Name, Str, Num, Var, Temp, Sym, Blob }
+    public enum TokKind { Word, Name, Str, Num, Var, Temp, Sym }
 
     public class Tok
     {
@@ -40,7 +40,6 @@ namespace SqlServerStandIn
                 case TokKind.Temp: return "\"" + Text + "\"";
                 case TokKind.Str: return "'" + Text.Replace("'", "''") + "'";
                 case TokKind.Var: return Text.ToLowerInvariant();
-                case TokKind.Blob: return "X'" + Text + "'";
                 default: return Text;
             }
         }
@@ -61,8 +60,7 @@ namespace SqlServerStandIn
     {
         private static readonly HashSet<string> Starts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "BEGIN", "CREATE", "DROP", "ALTER",
-            "TRUNCATE", "EXEC", "EXECUTE", "RETURN", "PRINT", "WHILE", "COMMIT", "ROLLBACK", "USE"
+            "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "BEGIN", "CREATE", "DROP", "TRUNCATE", "RETURN"
         };
 
         public static List<Tok> Tokenize(string s)
@@ -128,23 +126,10 @@ namespace SqlServerStandIn
                     list.Add(new Tok(TokKind.Name, sb.ToString()));
                     return;
                 }
-                if (c == '0' && i + 1 < n && (s[i + 1] == 'x' || s[i + 1] == 'X'))
-                {
-                    int start = i += 2;
-                    while (i < n && Uri.IsHexDigit(s[i])) i++;
-                    string hex = s.Substring(start, i - start);
-                    list.Add(new Tok(TokKind.Blob, hex.Length % 2 == 1 ? "0" + hex : hex));
-                    return;
-                }
                 if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
                 {
                     int start = i;
                     while (i < n && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                    if (i < n && (s[i] == 'e' || s[i] == 'E') && i + 1 < n && (char.IsDigit(s[i + 1]) || s[i + 1] == '-' || s[i + 1] == '+'))
-                    {
-                        i += 2;
-                        while (i < n && char.IsDigit(s[i])) i++;
-                    }
                     list.Add(new Tok(TokKind.Num, s.Substring(start, i - start)));
                     return;
                 }
@@ -251,7 +236,6 @@ namespace SqlServerStandIn
                 if (prev != null && (prev.Is("ON") || prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"))) continue;
                 if (k.Is("SELECT") && first == "INSERT" && !insertBody && i > start) { insertBody = true; continue; }
                 if (k.Is("SET") && first == "UPDATE" && !updateSet) { updateSet = true; continue; }
-                if ((k.Is("DROP") || k.Is("ADD")) && first == "ALTER") continue;
                 if (i == start) continue;
                 break;
             }

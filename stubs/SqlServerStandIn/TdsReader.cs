@@ -87,17 +87,6 @@ namespace SqlServerStandIn
                         return (double)(b[0] == 1 ? d : -d);
                     });
                     break;
-                case 0x6E: // MONEYN
-                    Byte();
-                    p.Kind = ColumnKind.Decimal;
-                    p.Value = Fixed(b => b.Length == 4 ? BitConverter.ToInt32(b, 0) / 10000.0
-                        : ((long)BitConverter.ToUInt32(b, 0) << 32 | BitConverter.ToUInt32(b, 4)) / 10000.0);
-                    break;
-                case 0x24: // GUID
-                    Byte();
-                    p.Kind = ColumnKind.Text;
-                    p.Value = Fixed(b => new Guid(b).ToString());
-                    break;
                 case 0xE7: // NVARCHAR
                 case 0xEF: // NCHAR
                 case 0xA7: // VARCHAR
