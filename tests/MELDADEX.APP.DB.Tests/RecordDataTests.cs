@@ -65,7 +65,9 @@ public class RecordDataTests
         db.ExecuteNonQuery(CommandType.Text, "INSERT INTO MELDADEX_LoginRole (CashierId, AppID, RoleID, ManagerRoleId) VALUES (1, 3, " + role.ID + ", 7)");
         db.ExecuteNonQuery(CommandType.Text, "INSERT INTO MELDADEX_LoginRole (CashierId, AppID, RoleID, PosRoleId) VALUES (2, 4, " + role.ID + ", 8)");
 
-        ado.Delete(scope, role);
+        var deleter = new doSysAppRole();
+        deleter.Delete(scope, role);
+        Assert.True(deleter.Cacheable);
         Assert.Empty(doSysAppRole.Select(scope, 0));
         var left = Assert.Single(doSysLoginRole.Select(scope, 0));
         Assert.Equal(8, left.PosRoleId);
