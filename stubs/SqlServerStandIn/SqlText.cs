@@ -43,8 +43,6 @@ namespace SqlServerStandIn
                 default: return Text;
             }
         }
-
-        public override string ToString() { return Emit(); }
     }
 
     /// <summary>A statement: plain tokens, an IF with its branches, or a BEGIN ... END block.</summary>
