@@ -66,9 +66,8 @@ CREATE TEMP VIEW sysindexkeys AS
             c.CreateFunction<string, long>("is_rolemember", role => IsOwner && string.Equals(role, "db_owner", StringComparison.OrdinalIgnoreCase) ? 1 : 0, false);
             c.CreateFunction<string, object>("serverproperty", name =>
             {
-                Version v = server.Options.Version;
                 return string.Equals(name, "productversion", StringComparison.OrdinalIgnoreCase)
-                    ? string.Format(CultureInfo.InvariantCulture, "{0}.{1:00}.{2}.{3:00}", v.Major, v.Minor, v.Build, v.Revision) : (object)DBNull.Value;
+                    ? server.Options.VersionText : (object)DBNull.Value;
             }, false);
             c.CreateFunction<string, string>("quotename", s => s == null ? null : "[" + s.Replace("]", "]]") + "]", true);
             c.CreateFunction<string, object>("object_id", name => CatalogValue(c, "SELECT id FROM sysobjects WHERE name = @p", ObjectName(name)), false);
@@ -110,6 +109,7 @@ CREATE TEMP VIEW sysindexkeys AS
         }
 
         private const string ProcedureTable = "standin_procedures";
+        private const string CreateProcedureTable = "CREATE TABLE IF NOT EXISTS " + ProcedureTable + " (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)";
 
         /// <summary>CREATE PROCEDURE name @p type [= default] [OUTPUT], ... AS body: kept in the database.</summary>
         private void CreateProcedure(List<Tok> t)
@@ -122,7 +122,7 @@ CREATE TEMP VIEW sysindexkeys AS
             int first = i + 1, last = body;
             if (first < last && t[first].IsSym("(")) { first++; last--; }
 
-            Query("CREATE TABLE IF NOT EXISTS " + ProcedureTable + " (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", false);
+            Query(CreateProcedureTable, false);
             using (SqliteCommand cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "INSERT INTO " + ProcedureTable + " VALUES (@n, @p, @b)";
@@ -167,7 +167,7 @@ CREATE TEMP VIEW sysindexkeys AS
 
         private string[] FindProcedure(string name)
         {
-            Query("CREATE TABLE IF NOT EXISTS " + ProcedureTable + " (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", false);
+            Query(CreateProcedureTable, false);
             using (SqliteCommand cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "SELECT parameters, body FROM " + ProcedureTable + " WHERE name = @n";
@@ -204,16 +204,11 @@ CREATE TEMP VIEW sysindexkeys AS
             }
             try
             {
-                foreach (Stmt s in SqlText.Parse(SqlText.Tokenize(text)))
-                    Run(s, results);
+                RunText(results);
             }
             catch (ReturnSignal r)
             {
                 return r.Status;
-            }
-            catch (SqliteException e)
-            {
-                throw new SqlError(50000 + e.SqliteErrorCode, e.Message);
             }
             return 0;
         }

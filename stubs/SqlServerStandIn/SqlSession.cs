@@ -120,6 +120,12 @@ namespace SqlServerStandIn
             vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
             foreach (SqlParam p in parameters)
                 vars[p.Name] = new Variable { Type = p.Kind.ToString(), Value = p.Value };
+            RunText(results);
+        }
+
+        /// <summary>Runs the statements of text; SQLite's errors become SQL errors.</summary>
+        private void RunText(List<StatementResult> results)
+        {
             try
             {
                 foreach (Stmt s in SqlText.Parse(SqlText.Tokenize(text)))

@@ -19,6 +19,12 @@ namespace SqlServerStandIn
         public string Instance = "STANDIN";
         /// <summary>Version reported at login and by SERVERPROPERTY('productversion').</summary>
         public Version Version = new Version(9, 0, 1399, 6);
+
+        /// <summary>The version as SQL Server writes it, e.g. 9.00.1399.06.</summary>
+        public string VersionText
+        {
+            get { return string.Format(CultureInfo.InvariantCulture, "{0}.{1:00}.{2}.{3:00}", Version.Major, Version.Minor, Version.Build, Version.Revision); }
+        }
     }
 
     /// <summary>
@@ -67,9 +73,8 @@ namespace SqlServerStandIn
         /// </summary>
         private void BrowserLoop()
         {
-            Version v = options.Version;
             string answer = "ServerName;" + Environment.MachineName + ";InstanceName;" + options.Instance + ";IsClustered;No;Version;"
-                + string.Format(CultureInfo.InvariantCulture, "{0}.{1:00}.{2}.{3:00}", v.Major, v.Minor, v.Build, v.Revision) + ";tcp;" + Port + ";;";
+                + options.VersionText + ";tcp;" + Port + ";;";
             byte[] data = Encoding.ASCII.GetBytes(answer);
             byte[] response = new byte[data.Length + 3];
             response[0] = 0x05;
