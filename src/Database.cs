@@ -221,7 +221,7 @@ namespace MELDADEX.APP.DB
                 else
                 {
                     string key = conKeyName + database.Name;
-                    Thread.FreeNamedDataSlot(key);
+                    Thread.SetData(Thread.GetNamedDataSlot(key), null);
                 }
             }
         }

@@ -379,10 +379,6 @@ namespace MELDADEX.APP.DB
             // Build enumerable query by authorized records;
             StringBuilder sb = new StringBuilder();
             bool pagingEnabled = _q.MaxRecords > 0;
-            if (pagingEnabled)
-            {
-                sb.AppendFormat("SET ROWCOUNT {0} ; ", _q.MaxRecords);
-            }
 
             sb.AppendFormat("SELECT A.[{0}] ", rel.PrimaryKey);
             sb.AppendFormat("FROM {0} AS A ", _table);
@@ -394,11 +390,6 @@ namespace MELDADEX.APP.DB
             if (!string.IsNullOrEmpty(_rf.Filter))
                 sb.AppendFormat("WHERE {0} ", _rf.Filter);
 
-            if (pagingEnabled)
-            {
-                sb.Append("; SET ROWCOUNT 0");
-            }
-
             // Build query like following:
             // SELECT Table1.ColumnA, Table1.ColumnB
             // FROM Table1 
@@ -406,6 +397,10 @@ namespace MELDADEX.APP.DB
             // ON Table1.ID = C.ID
             // ORDER BY ColumnA ASC
             StringBuilder sb1 = new StringBuilder();
+            if (pagingEnabled)
+            {
+                sb1.AppendFormat("SET ROWCOUNT {0} ; ", _q.MaxRecords);
+            }
             sb1.AppendFormat("SELECT {0} ", select.Select);
             sb1.AppendFormat("FROM {0} AS A {1} ",
                 SQLQuery.WrapTableName(query.Name), select.Join);
@@ -435,6 +430,10 @@ namespace MELDADEX.APP.DB
                 sb1.AppendFormat("ORDER BY A.[{0}] ", rel.ForeignKey);
             else
                 sb1.AppendFormat("ORDER BY A.[{0}], {1} ", rel.ForeignKey, s);
+            if (pagingEnabled)
+            {
+                sb1.Append("; SET ROWCOUNT 0");
+            }
             _cmd.CommandText = sb1.ToString();
             
             _cmd.Parameters.Clear();
@@ -604,7 +603,7 @@ namespace MELDADEX.APP.DB
             // DECLARE @Page INT SELECT @Page = A.RowNum FROM (
             //  SELECT ROW_NUMBER() OVER (ORDER BY A.USERNAME ASC) as RowNum, A.USERNAME from tbUser AS A 
             //  INNER JOIN vUserSelect AS B ON A.[ID] = B.[ID] WHERE (A.USERNAME >= @PG)) AS A 
-            //  SELECT @Page (page = RowNum / max)
+            //  SELECT @Page (page = (RowNum - 1) / max, none before it: page 0)
             string c = desc ? field + " DESC" : field;
             StringBuilder sb = new StringBuilder("DECLARE @Page Int ");
             if (desc)
@@ -681,8 +680,8 @@ namespace MELDADEX.APP.DB
             BuildPageIndex(select, code, field, desc);
             object val = _scope.ExecuteScalar(_cmd);
             if (Convert.IsDBNull(val))
-                return -1;
-            return Convert.ToInt32(val) / _q.MaxRecords;
+                return 0;
+            return (Convert.ToInt32(val) - 1) / _q.MaxRecords;
         }
 
         /// <summary>

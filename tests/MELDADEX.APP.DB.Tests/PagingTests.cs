@@ -45,7 +45,7 @@ public class PagingTests
             Assert.Equal(3, b.CountPages(select, 10));
             Assert.Equal(0, b.CountPages(select, 9));
             Assert.Equal(1, b.FindPage(select, "R15"));
-            Assert.Equal(-1, b.FindPage(select, "R00"));
+            Assert.Equal(0, b.FindPage(select, "R00"));
 
             int pages, cpage;
             Assert.True(b.BuildPaging(select, 0, "R25", out pages, out cpage));
@@ -53,7 +53,42 @@ public class PagingTests
             Assert.Equal(new[] { "R22", "R23", "R24", "R25" }, Codes(scope, b));
             Assert.True(b.BuildPaging(select, 4, null, out pages, out cpage));
             Assert.Equal("R04", Assert.Single(Codes(scope, b)));
-            Assert.False(b.BuildPaging(select, 0, "R00", out pages, out cpage));
+            Assert.True(b.BuildPaging(select, 0, "R00", out pages, out cpage));
+            Assert.Equal((-1, 0), (pages, cpage));
+            Assert.Equal(10, Codes(scope, b).Count);
+        }
+    }
+
+    [Fact]
+    public void FindPageCountsRowsFromOne()
+    {
+        var db = Roles();
+        var q = new rrTableQuery("MELDADEX_ApplicationRole", "ID") { MaxRecords = 5 };
+        using (var scope = db.CreateScope(true))
+        {
+            var b = new TableSelectBuilder(scope, q, 0);
+            Assert.Equal(0, b.FindPage(new rrSelectQuery("A.ID, A.Code") { Order = "Code" }, "R05"));
+            Assert.Equal(1, b.FindPage(new rrSelectQuery("A.ID, A.Code") { Order = "Code" }, "R06"));
+            Assert.Equal(0, b.FindPage(new rrSelectQuery("A.ID, A.Code") { Order = "Code DESC" }, "R21"));
+        }
+    }
+
+    [Fact]
+    public void RelationSelectKeepsThePageSize()
+    {
+        var db = Roles();
+        for (int i = 1; i <= 12; i++)
+            db.ExecuteNonQuery(CommandType.Text, "INSERT INTO MELDADEX_LoginRole (CashierId, RoleID) VALUES (" + i + ", " + i + ")");
+        var q = new rrTableQuery("MELDADEX_ApplicationRole", "ID") { MaxRecords = 10 };
+        using (var scope = db.CreateScope(true))
+        {
+            var b = new TableSelectBuilder(scope, q, 0);
+            b.BuildSelect(new rrSelectQuery("A.CashierId, A.RoleID"), new rrTableQuery("MELDADEX_LoginRole", "id"),
+                new rrTableRelation("MELDADEX_ApplicationRole", "ID", "RoleID", rrTableRelationType.Inner, null));
+            var ids = new List<int>();
+            using (var r = scope.ExecuteReader(b.Command))
+                while (r.Read()) ids.Add(r.GetInt32(1));
+            Assert.Equal(Enumerable.Range(1, 10), ids);
         }
     }
 

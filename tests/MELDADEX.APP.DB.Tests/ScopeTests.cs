@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Threading;
 using MELDADEX.APP.DB;
 using Xunit;
 
@@ -66,6 +67,21 @@ public class ScopeTests
             outer.Commit();
         }
         Assert.Equal(0, Roles(db));
+    }
+
+    [Fact]
+    public void NamedScopeEndingOnAnotherThreadKeepsThisThreadsScope()
+    {
+        var db = StandIn.Database("SECOND");
+        using (var outer = db.CreateScope(true))
+        {
+            var other = new Thread(() => { using (var s = db.CreateScope(true)) s.Commit(); });
+            other.Start();
+            other.Join();
+            Assert.Same(outer, db.DefaultScope);
+            using (var inner = db.CreateScope(true))
+                Assert.Same(outer, inner);
+        }
     }
 
     [Fact]
