@@ -13,21 +13,21 @@ namespace SqlServerStandIn
     {
         private const string CatalogViews = @"
 CREATE TEMP VIEW sysobjects AS
-  SELECT rowid AS id, name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type FROM main.sqlite_master
+  SELECT rowid AS id, name COLLATE NOCASE AS name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type FROM main.sqlite_master
     WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite_%' AND name <> 'standin_procedures'
-  UNION ALL SELECT -rowid, name, 'U' FROM temp.sqlite_temp_master WHERE type = 'table';
+  UNION ALL SELECT -rowid, name COLLATE NOCASE, 'U' FROM temp.sqlite_temp_master WHERE type = 'table';
 CREATE TEMP VIEW information_schema_tables AS
   SELECT 'main' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME,
     CASE type WHEN 'U' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM sysobjects WHERE id > 0;
 CREATE TEMP VIEW sysindexes AS
   SELECT m.rowid AS id, 1 AS indid, 'PK_' || m.name AS name, 1 AS keycnt FROM main.sqlite_master m
     WHERE m.type = 'table' AND EXISTS (SELECT 1 FROM pragma_table_info(m.name) p WHERE p.pk = 1 AND lower(p.type) = 'integer')
-  UNION ALL SELECT m.rowid, 2 + il.seq, il.name, (SELECT count(*) FROM pragma_index_info(il.name)) FROM main.sqlite_master m, pragma_index_list(m.name) il
+  UNION ALL SELECT m.rowid, 1 + (SELECT count(*) FROM pragma_index_list(m.name)) - il.seq, il.name, (SELECT count(*) FROM pragma_index_info(il.name)) FROM main.sqlite_master m, pragma_index_list(m.name) il
     WHERE m.type = 'table';
 CREATE TEMP VIEW sysindexkeys AS
   SELECT m.rowid AS id, 1 AS indid, p.cid + 1 AS colid, 1 AS keyno FROM main.sqlite_master m, pragma_table_info(m.name) p
     WHERE m.type = 'table' AND p.pk = 1 AND lower(p.type) = 'integer'
-  UNION ALL SELECT m.rowid, 2 + il.seq, ii.cid + 1, ii.seqno + 1 FROM main.sqlite_master m, pragma_index_list(m.name) il, pragma_index_info(il.name) ii
+  UNION ALL SELECT m.rowid, 1 + (SELECT count(*) FROM pragma_index_list(m.name)) - il.seq, ii.cid + 1, ii.seqno + 1 FROM main.sqlite_master m, pragma_index_list(m.name) il, pragma_index_info(il.name) ii
     WHERE m.type = 'table';";
 
         /// <summary>master..sysdatabases: the database files of the data folder, as a temp table.</summary>
@@ -84,8 +84,8 @@ CREATE TEMP VIEW sysindexkeys AS
         private static string ObjectName(string name)
         {
             if (name == null) return null;
-            string[] parts = name.Split('.');
-            return parts[parts.Length - 1].Trim().TrimStart('[').TrimEnd(']');
+            List<Tok> parts = SqlText.Tokenize(name);
+            return parts.Count == 0 ? name : parts[parts.Count - 1].Text;
         }
 
         private static object CatalogValue(SqliteConnection c, string sql, object p)

@@ -289,8 +289,7 @@ namespace SqlServerStandIn
                         return r;
                     }
 
-                    string[] declared = new string[reader.FieldCount];
-                    for (int i = 0; i < declared.Length; i++) declared[i] = reader.GetDataTypeName(i);
+                    string[] declared = DeclaredTypes(sql, reader.FieldCount);
 
                     r.Rows = new List<object[]>();
                     while (reader.Read())
@@ -306,6 +305,7 @@ namespace SqlServerStandIn
                     {
                         string type = varTypes != null && i < varTypes.Length && varTypes[i] != null ? varTypes[i] : declared[i];
                         r.Columns[i] = new Column(reader.GetName(i), KindOf(type, r.Rows, i));
+                        if (r.Columns[i].Kind == ColumnKind.Decimal) r.Columns[i].Scale = ScaleOf(type, r.Rows, i);
                     }
                 }
                 return r;
@@ -318,7 +318,7 @@ namespace SqlServerStandIn
             ColumnKind kind;
             if (Enum.TryParse(declared, false, out kind)) return kind;
 
-            switch (declared == null ? null : declared.ToLowerInvariant())
+            switch (declared == null ? null : declared.Split('(')[0].Trim().ToLowerInvariant())
             {
                 case "int": return ColumnKind.Int;
                 case "bigint": return ColumnKind.BigInt;
@@ -333,7 +333,7 @@ namespace SqlServerStandIn
                 default: return ColumnKind.Text;
             }
 
-            ColumnKind result = ColumnKind.Text;
+            ColumnKind result = string.Equals(declared, "integer", StringComparison.OrdinalIgnoreCase) ? ColumnKind.Int : ColumnKind.Text;
             bool seen = false;
             foreach (object[] row in rows)
             {
@@ -349,6 +349,34 @@ namespace SqlServerStandIn
                 seen = true;
             }
             return result;
+        }
+
+        /// <summary>The declared types of a statement's columns as written, such as decimal(10,2); null for an expression.</summary>
+        private string[] DeclaredTypes(string sql, int count)
+        {
+            string[] types = new string[count];
+            SQLitePCL.sqlite3_stmt stmt;
+            if (SQLitePCL.raw.sqlite3_prepare_v2(conn.Handle, sql, out stmt) != SQLitePCL.raw.SQLITE_OK) return types;
+            using (stmt)
+            {
+                for (int i = 0; i < count && i < SQLitePCL.raw.sqlite3_column_count(stmt); i++)
+                    types[i] = SQLitePCL.raw.sqlite3_column_decltype(stmt, i).utf8_to_string();
+            }
+            return types;
+        }
+
+        /// <summary>A decimal column's scale: the declared one, as in decimal(10,2), else the largest among its values.</summary>
+        private static int ScaleOf(string declared, List<object[]> rows, int i)
+        {
+            Match m = Regex.Match(declared ?? "", @"\(\s*\d+\s*(,\s*(\d+)\s*)?\)");
+            if (m.Success) return m.Groups[2].Success ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
+            int scale = 0;
+            foreach (object[] row in rows)
+            {
+                if (row[i] == null || row[i] is DBNull) continue;
+                scale = Math.Max(scale, (decimal.GetBits(Convert.ToDecimal(row[i], CultureInfo.InvariantCulture))[3] >> 16) & 0xFF);
+            }
+            return scale;
         }
     }
 

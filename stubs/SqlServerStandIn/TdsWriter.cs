@@ -13,6 +13,8 @@ namespace SqlServerStandIn
     {
         public string Name;
         public ColumnKind Kind;
+        /// <summary>Digits after the point of a decimal column.</summary>
+        public int Scale = TdsWriter.DecimalScale;
 
         public Column(string name, ColumnKind kind)
         {
@@ -26,7 +28,7 @@ namespace SqlServerStandIn
     {
         public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
-        private const byte DecimalScale = 4;
+        public const int DecimalScale = 4;
 
         private readonly MemoryStream ms = new MemoryStream();
 
@@ -111,12 +113,12 @@ namespace SqlServerStandIn
             {
                 Int(0);
                 UShort(0x0001);
-                TypeInfo(c.Kind);
+                TypeInfo(c.Kind, c.Scale);
                 BVarChar(c.Name ?? "");
             }
         }
 
-        public void TypeInfo(ColumnKind kind)
+        public void TypeInfo(ColumnKind kind, int scale = DecimalScale)
         {
             switch (kind)
             {
@@ -127,7 +129,7 @@ namespace SqlServerStandIn
                 case ColumnKind.Bit: Byte(0x68); Byte(1); break;
                 case ColumnKind.Float: Byte(0x6D); Byte(8); break;
                 case ColumnKind.DateTime: Byte(0x6F); Byte(8); break;
-                case ColumnKind.Decimal: Byte(0x6A); Byte(17); Byte(38); Byte(DecimalScale); break;
+                case ColumnKind.Decimal: Byte(0x6A); Byte(17); Byte(38); Byte(scale); break;
                 case ColumnKind.Text: Byte(0xE7); UShort(0xFFFF); Bytes(Collation); break;
                 case ColumnKind.Binary: Byte(0xA5); UShort(0xFFFF); break;
             }
@@ -137,11 +139,11 @@ namespace SqlServerStandIn
         {
             Byte(0xD1);
             for (int i = 0; i < columns.Length; i++)
-                Value(columns[i].Kind, values[i]);
+                Value(columns[i].Kind, values[i], columns[i].Scale);
         }
 
         /// <summary>A value as in a ROW or RETURNVALUE (NULL for null or DBNull).</summary>
-        public void Value(ColumnKind kind, object value)
+        public void Value(ColumnKind kind, object value, int scale = DecimalScale)
         {
             bool isNull = value == null || value is DBNull;
             CultureInfo inv = CultureInfo.InvariantCulture;
@@ -174,10 +176,10 @@ namespace SqlServerStandIn
                     break;
                 case ColumnKind.Decimal:
                     if (isNull) { Byte(0); break; }
-                    decimal m = Math.Round(Convert.ToDecimal(value, inv), DecimalScale);
+                    decimal m = Math.Round(Convert.ToDecimal(value, inv), scale);
                     int[] bits = decimal.GetBits(m);
                     System.Numerics.BigInteger mag = new System.Numerics.BigInteger(new decimal(bits[0], bits[1], bits[2], false, 0));
-                    mag *= System.Numerics.BigInteger.Pow(10, DecimalScale - ((bits[3] >> 16) & 0xFF));
+                    mag *= System.Numerics.BigInteger.Pow(10, scale - ((bits[3] >> 16) & 0xFF));
                     byte[] mb = new byte[16];
                     mag.ToByteArray().AsSpan(0, Math.Min(16, mag.GetByteCount())).CopyTo(mb);
                     Byte(17); Byte(m < 0 ? 0 : 1); Bytes(mb);

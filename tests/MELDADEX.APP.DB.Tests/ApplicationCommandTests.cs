@@ -17,6 +17,7 @@ public class ApplicationCommandTests
             var row = new CommandApplication().SelectFromTimeCard(cn, 2).Tables[0].Rows[0];
             Assert.Equal(8, row["CashierID"]);
             Assert.Equal(new DateTime(2026, 1, 2, 9, 30, 0), row["TimeIn"]);
+            Assert.Equal(typeof(int), new CommandApplication().SelectFromTimeCard(cn, 99).Tables[0].Columns["ID"].DataType);
         }
     }
 

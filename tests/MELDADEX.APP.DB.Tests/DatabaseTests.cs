@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using MELDADEX.APP.DB;
 using Xunit;
 
@@ -25,6 +26,12 @@ public class DatabaseTests
         var count = db.GetSqlStringCommand("SELECT COUNT(*) FROM MELDADEX_ApplicationRole WHERE AppID = @AppID");
         db.AddParameter(count, "AppID", 5);
         Assert.Equal(2, Convert.ToInt32(db.ExecuteScalar(count)));
+
+        var rate = db.GetSqlStringCommand("SELECT @Rate");
+        db.AddParameter(rate, "@Rate", 0.125375m);
+        Assert.Equal(0.125375m, db.ExecuteScalar(rate));
+        db.ExecuteNonQuery(CommandType.Text, "CREATE TABLE Rates (Rate decimal(10, 2)); INSERT INTO Rates VALUES (0.5)");
+        Assert.Equal("0.50", ((decimal)db.ExecuteScalar(CommandType.Text, "SELECT Rate FROM Rates")).ToString(CultureInfo.InvariantCulture));
 
         var read = db.GetSqlStringCommand("SELECT ID, Code FROM MELDADEX_ApplicationRole WHERE Code = @Code");
         db.AddParameter(read, "@Code", "mgr");

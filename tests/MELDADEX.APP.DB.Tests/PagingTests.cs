@@ -98,7 +98,7 @@ public class PagingTests
         var db = Roles();
         var indexes = doSysTableSchema.GetTableIndexes(db.DefaultScope, "MELDADEX_ApplicationRole");
         Assert.Equal(new[] { "ID", "Code" }, indexes.Select(i => i.Column));
-        Assert.Equal((1, "IX_Role_Code"), (indexes[0].ID, indexes[1].Name));
+        Assert.Equal((1, 2, "IX_Role_Code"), (indexes[0].ID, indexes[1].ID, indexes[1].Name));
         Assert.Empty(doSysTableSchema.GetTableIndexes(db.DefaultScope, "NoSuchTable"));
     }
 }

@@ -32,9 +32,9 @@ public class ServerCheckTests
     {
         var db = StandIn.Database();
         Assert.True(Helper.CheckDatabase(db.ConnectionString));
-        db.ExecuteNonQuery(CommandType.Text, "CREATE TABLE Worksheet (ID int)");
+        db.ExecuteNonQuery(CommandType.Text, "CREATE TABLE ItemDynamic (ID int)");
         Assert.False(Helper.CheckDatabase(db.ConnectionString));
-        db.ExecuteNonQuery(CommandType.Text, "DROP TABLE Worksheet; DROP TABLE Item");
+        db.ExecuteNonQuery(CommandType.Text, "DROP TABLE ItemDynamic; DROP TABLE Item");
         Assert.False(Helper.CheckDatabase(db.ConnectionString));
         Assert.False(Helper.CheckDatabase(StandIn.ConnectionString(StandIn.NewCatalog())));
     }
@@ -44,12 +44,15 @@ public class ServerCheckTests
     {
         var db = StandIn.Database();
         Assert.True(Helper.TableExists(db.DefaultScope, "RR_AppData"));
+        Assert.True(Helper.TableExists(db.DefaultScope, "rr_appdata"));
         Assert.False(Helper.TableExists(db.DefaultScope, "RR_AppTerminal"));
         using (var cn = new SqlConnection(db.ConnectionString))
         {
             cn.Open();
             var terminal = new commandTerminal();
             Assert.True(terminal.CheckTable(cn, "Register"));
+            Assert.True(terminal.CheckTable(cn, "register"));
+            Assert.False(terminal.CheckTable(cn, "dbo.Register"));
             Assert.False(terminal.CheckTable(cn, null));
         }
     }
