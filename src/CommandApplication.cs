@@ -83,7 +83,7 @@ namespace MELDADEX.APP.DB
       this.cmd_InsertImportCustomer.Parameters["@ID"].Value = 1006;
       this.cmd_InsertImportCustomer.Parameters["@Text"].Value = "customer import";
 
-      object o = this.cmd_InsertImportCustomer.ExecuteScalar();
+      object o = this.cmd_InsertImportCustomer.ExecuteNonQuery();
       return Convert.ToInt32(o);
 
     }

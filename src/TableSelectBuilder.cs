@@ -319,6 +319,7 @@ namespace MELDADEX.APP.DB
             }
 
             sb.Append("SELECT " + select.Select + " ");
+            sb.AppendFormat("FROM {0} AS A ", _table);
             if (pagingEnabled && !string.IsNullOrEmpty(_q.TableIndex))
             {
                 sb.AppendFormat("WITH ( INDEX( {0} ) ) ", _q.TableIndex);
@@ -600,16 +601,16 @@ namespace MELDADEX.APP.DB
             _rf.ResetRelatedTo();
 
             // Query to find the page of given code by:
-            // DECLARE @Page INT SELECT @Page = A.RowNum FROM (
+            // DECLARE @Page INT SELECT @Page = MAX(RowNum) FROM (
             //  SELECT ROW_NUMBER() OVER (ORDER BY A.USERNAME ASC) as RowNum, A.USERNAME from tbUser AS A 
             //  INNER JOIN vUserSelect AS B ON A.[ID] = B.[ID] WHERE (A.USERNAME >= @PG)) AS A 
             //  SELECT @Page (page = (RowNum - 1) / max, none before it: page 0)
             string c = desc ? field + " DESC" : field;
             StringBuilder sb = new StringBuilder("DECLARE @Page Int ");
             if (desc)
-                sb.Append("SELECT @Page = RowNum ");
+                sb.Append("SELECT @Page = MAX(RowNum) ");
             else
-                sb.Append("SELECT @Page = RowNum + 1 ");
+                sb.Append("SELECT @Page = MAX(RowNum) + 1 ");
             sb.Append("FROM (");
             sb.AppendFormat("SELECT ROW_NUMBER() OVER ( ORDER BY A.{0} ) as RowNum ", c);
             sb.AppendFormat("FROM {0} AS A {1}", _table, _rf.Joins);

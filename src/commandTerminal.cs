@@ -268,7 +268,7 @@ namespace MELDADEX.APP.DB
             // sqlCreateTerminalCommand
             // 
             this.sqlCreateTerminalCommand.CommandText = "INSERT INTO RR_AppTerminal\r\n                         (AppId, RegisterId, LastUpdate" +
-    "d)\r\nVALUES        (@AppId,@RegisterId,@LastUpdated)";
+    "d)\r\nVALUES        (@AppId,@RegisterId,@LastUpdated); SELECT SCOPE_IDENTITY()";
             this.sqlCreateTerminalCommand.Connection = this.sqlconTerminalData;
             this.sqlCreateTerminalCommand.Parameters.AddRange(new System.Data.SqlClient.SqlParameter[] {
             new System.Data.SqlClient.SqlParameter("@AppId", System.Data.SqlDbType.Int, 4, "AppId"),

@@ -40,10 +40,10 @@ namespace MELDADEX.APP.DB
         SqlCommand insertsql;
         SqlCommand updatesql;
         /// <summary>
-        /// Only these four columns are read. Records from Select and Get therefore keep default
-        /// AppID, Inactive, Options, Rules and TimeStamp. ReadRow must stay in step with this list.
+        /// Every column the write commands send, and the stamp they check. ReadRow must stay in
+        /// step with this list.
         /// </summary>
-        const string SEL_COLS = "A.ID, A.Code, A.Name, A.[Privileges]";
+        const string SEL_COLS = "A.ID, A.Code, A.Name, A.[Privileges], A.AppID, A.Inactive, A.Options, A.Rules, A.DBTimeStamp";
         #endregion
 
         public doSysAppRole(){}
@@ -113,7 +113,7 @@ namespace MELDADEX.APP.DB
             if (selectsql == null)
             {
                 selectsql = scope.Database.GetSqlStringCommand(
-                    "SELECT A.ID, A.Code, A.Name, A.[Privileges] FROM MELDADEX_ApplicationRole AS A WHERE (A.ID = @ID) ");
+                    "SELECT " + SEL_COLS + " FROM MELDADEX_ApplicationRole AS A WHERE (A.ID = @ID) ");
                 selectsql.Parameters.Add(new SqlParameter("@ID", System.Data.SqlDbType.Int));
             }
 
@@ -141,6 +141,11 @@ namespace MELDADEX.APP.DB
             record.Code = smartReader.GetString("Code");
             record.Name = smartReader.GetString("Name");
             record.Privileges = smartReader.GetNullString("Privileges");
+            record.AppID = smartReader.GetInt32("AppID");
+            record.Inactive = smartReader.GetBoolean("Inactive");
+            record.Options = smartReader.GetInt32("Options");
+            record.Rules = smartReader.GetNullString("Rules");
+            record.TimeStamp = smartReader.GetTimeStamp("DBTimeStamp");
         }
 
         public void Update(SqlDatabaseScope scope, dorSysAppRole dor)

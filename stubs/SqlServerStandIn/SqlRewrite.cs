@@ -74,6 +74,63 @@ namespace SqlServerStandIn
             return SqlText.Join(t);
         }
 
+        /// <summary>
+        /// Statement forms SQLite writes otherwise: INSERT INTO t (cols) (SELECT ...) loses the parentheses
+        /// around its SELECT; UPDATE t SET ... FROM t [AS] a [INNER] JOIN s ON c [WHERE w] becomes
+        /// UPDATE t AS a SET ... FROM s WHERE (c) [AND (w)].
+        /// </summary>
+        private static List<Tok> Reshape(List<Tok> t)
+        {
+            if (t[0].Is("INSERT"))
+            {
+                int open = t.FindIndex(k => k.IsSym("("));
+                int body = open < 0 ? -1 : SqlText.Close(t, open) + 1;
+                if (body > 0 && body + 1 < t.Count && t[body].IsSym("(") && t[body + 1].Is("SELECT") && SqlText.Close(t, body) == t.Count - 1)
+                    return t.Take(body).Concat(t.Skip(body + 1).Take(t.Count - body - 2)).ToList();
+                return t;
+            }
+            if (!t[0].Is("UPDATE") || t.Count < 3 || !t[2].Is("SET")) return t;
+            int from = Top(t, "FROM", 3), join = Top(t, "JOIN", from), on = Top(t, "ON", join), where = Top(t, "WHERE", on);
+            if (from < 0 || join < 0 || on < 0) return t;
+            int end = t[join - 1].Is("INNER") ? join - 1 : join;
+            List<Tok> source = t.GetRange(from + 1, end - from - 1).Where(k => !k.Is("AS")).ToList();
+            if (source.Count < 2 || !(t[1].Text.Equals(source[source.Count - 1].Text, StringComparison.OrdinalIgnoreCase)
+                || t[1].Text.Equals(source[source.Count - 2].Text, StringComparison.OrdinalIgnoreCase))) return t;
+
+            List<Tok> r = new List<Tok> { t[0] };
+            r.AddRange(source.Take(source.Count - 1));
+            r.Add(new Tok(TokKind.Word, "AS"));
+            r.Add(source[source.Count - 1]);
+            r.AddRange(t.GetRange(2, from - 2 + 1));
+            r.AddRange(t.GetRange(join + 1, on - join - 1));
+            r.Add(new Tok(TokKind.Word, "WHERE"));
+            r.Add(new Tok(TokKind.Sym, "("));
+            r.AddRange(t.GetRange(on + 1, (where < 0 ? t.Count : where) - on - 1));
+            r.Add(new Tok(TokKind.Sym, ")"));
+            if (where >= 0)
+            {
+                r.Add(new Tok(TokKind.Word, "AND"));
+                r.Add(new Tok(TokKind.Sym, "("));
+                r.AddRange(t.GetRange(where + 1, t.Count - where - 1));
+                r.Add(new Tok(TokKind.Sym, ")"));
+            }
+            return r;
+        }
+
+        /// <summary>Index of the first depth-0 word from start on, or -1.</summary>
+        private static int Top(List<Tok> t, string word, int start)
+        {
+            if (start < 0) return -1;
+            int depth = 0;
+            for (int i = start; i < t.Count; i++)
+            {
+                if (t[i].IsSym("(")) depth++;
+                else if (t[i].IsSym(")")) depth--;
+                else if (depth == 0 && t[i].Is(word)) return i;
+            }
+            return -1;
+        }
+
         private static bool IsPrefix(string name)
         {
             return name.Equals("dbo", StringComparison.OrdinalIgnoreCase) || name.Equals("master", StringComparison.OrdinalIgnoreCase)

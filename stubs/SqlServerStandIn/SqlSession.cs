@@ -209,7 +209,7 @@ namespace SqlServerStandIn
             }
 
             if (t.Any(k => k.Is("sysdatabases"))) ListDatabases();
-            StatementResult r = Query(Rewrite(t), true, SelectVariableTypes(t));
+            StatementResult r = Query(Rewrite(Reshape(t)), true, SelectVariableTypes(t));
             if (r.Columns != null || first.Is("INSERT") || first.Is("UPDATE") || first.Is("DELETE"))
             {
                 r.HasCount = true;

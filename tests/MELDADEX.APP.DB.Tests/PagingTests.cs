@@ -36,6 +36,8 @@ public class PagingTests
 
             b.BuildSelect(select);
             Assert.Equal(10, Codes(scope, b).Count);
+            b.BuildSelect(select, true);
+            Assert.Equal("R01", Codes(scope, b)[0]);
 
             b.BuildPage(select, 1);
             var page = Codes(scope, b);

@@ -38,6 +38,9 @@ public class RecordDataTests
         var scope = StandIn.Database().DefaultScope;
         var ado = new doSysAppRole();
         var role = Role("MGR", 1);
+        role.Inactive = true;
+        role.Options = 5;
+        role.Rules = "r";
         ado.Update(scope, role);
 
         var stale = (dorSysAppRole)role.Clone();
@@ -52,6 +55,15 @@ public class RecordDataTests
         var ex = Assert.Throws<DatabaseException>(() => ado.Update(scope, stale));
         Assert.Equal(MELDADEX.APP.Common.ResAppText.Text("ERR_CONCURRENCY"), ex.Message);
         Assert.Equal("Boss", ado.Get(scope, role.ID).Name);
+
+        var loaded = ado.Get(scope, role.ID);
+        loaded.RecState = DataRecState.Modified;
+        loaded.Name = "Chief";
+        ado.Update(scope, loaded);
+        var read = Assert.Single(doSysAppRole.Select(scope, role.ID));
+        Assert.Equal(("Chief", 1, true, 5, "r"), (read.Name, read.AppID, read.Inactive, read.Options, read.Rules));
+        ado.Delete(scope, read);
+        Assert.Null(ado.Get(scope, role.ID));
     }
 
     [Fact]

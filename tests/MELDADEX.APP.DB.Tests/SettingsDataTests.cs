@@ -48,7 +48,8 @@ public class SettingsDataTests
     [Fact]
     public void CaptionIdsUseCustomCaption()
     {
-        var scope = StandIn.Database().DefaultScope;
+        var db = StandIn.Database();
+        var scope = db.DefaultScope;
         var ado = new doSysAppData();
         ado.Insert(scope, 101100003, new recSysAppData("t") { Style = 2, Data = "Price" });
         ado.Insert(scope, 101100003, new recSysAppData("t") { Style = 2, Data = "Cost" });
@@ -60,6 +61,15 @@ public class SettingsDataTests
         Assert.Equal(20, Assert.Single(ado.GetList(scope, 101100004)).Style);
         Assert.Empty(ado.GetList(scope, 101100005));
         Assert.Empty(ado.GetList(scope, 101100006));
+
+        ado.InsertCustomCaption(scope, 101100004, new recSysAppData("t"));
+        var reset = Assert.Single(ado.GetList(scope, 101100004));
+        Assert.Equal((20, "CUSTOMTEXT12"), (reset.Style, reset.Data));
+        db.ExecuteNonQuery(CommandType.Text, "DELETE FROM CustomCaption WHERE Style = 20");
+        ado.InsertCustomCaption(scope, 101100004, new recSysAppData("t"));
+        var band = ado.GetList(scope, 101100004).OrderBy(r => r.Style).ToArray();
+        Assert.Equal(Enumerable.Range(19, 15), band.Select(r => r.Style));
+        Assert.Equal(("CUSTOMTEXT11", "CUSTOMTEXT12"), (band[0].Data, band[14].Data));
     }
 
     [Fact]
