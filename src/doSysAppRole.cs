@@ -269,10 +269,10 @@ namespace MELDADEX.APP.DB
 
             if (deletesql == null)
             {
-                // The second DELETE removes the login-role links for this AppID and role ID. It
-                // runs even when the first DELETE matched no row.
+                // The second DELETE removes the login-role links for this AppID and role ID once
+                // the role row is gone, so a stale stamp deletes neither.
                 deletesql = scope.Database.GetSqlStringCommand("DELETE FROM " + GetTableName(scope) + " WHERE (ID = @ID) AND (DBTimeStamp = @TimeStamp); DELETE FROM " +
-                                                               doSysLoginRole.GetTableName(scope) + " WHERE (AppID = @AppID) AND (RoleID = @ID)");
+                                                               doSysLoginRole.GetTableName(scope) + " WHERE (AppID = @AppID) AND (RoleID = @ID) AND NOT EXISTS (SELECT * FROM " + GetTableName(scope) + " WHERE (ID = @ID))");
                 deletesql.Parameters.AddRange(new SqlParameter[] {
                     new SqlParameter("@ID", SqlDbType.Int), 
                     new SqlParameter("@AppID", SqlDbType.Int), 

@@ -78,6 +78,10 @@ public class RecordDataTests
         db.ExecuteNonQuery(CommandType.Text, "INSERT INTO MELDADEX_LoginRole (CashierId, AppID, RoleID, PosRoleId) VALUES (2, 4, " + role.ID + ", 8)");
 
         var deleter = new doSysAppRole();
+        var stale = (dorSysAppRole)role.Clone();
+        stale.TimeStamp = new byte[8];
+        Assert.Throws<DatabaseException>(() => deleter.Delete(scope, stale));
+        Assert.Equal(2, doSysLoginRole.Select(scope, 0).Length);
         deleter.Delete(scope, role);
         Assert.True(deleter.Cacheable);
         Assert.Empty(doSysAppRole.Select(scope, 0));
