@@ -76,8 +76,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// Statement forms SQLite writes otherwise: INSERT INTO t (cols) (SELECT ...) loses the parentheses
-        /// around its SELECT; UPDATE t SET ... FROM t [AS] a [INNER] JOIN s ON c [WHERE w] becomes
-        /// UPDATE t AS a SET ... FROM s WHERE (c) [AND (w)].
+        /// around its SELECT; UPDATE t SET ... FROM t a INNER JOIN s ON c becomes
+        /// UPDATE t AS a SET ... FROM s WHERE c.
         /// </summary>
         private static List<Tok> Reshape(List<Tok> t)
         {
@@ -90,30 +90,15 @@ namespace SqlServerStandIn
                 return t;
             }
             if (!t[0].Is("UPDATE") || t.Count < 3 || !t[2].Is("SET")) return t;
-            int from = Top(t, "FROM", 3), join = Top(t, "JOIN", from), on = Top(t, "ON", join), where = Top(t, "WHERE", on);
-            if (from < 0 || join < 0 || on < 0) return t;
-            int end = t[join - 1].Is("INNER") ? join - 1 : join;
-            List<Tok> source = t.GetRange(from + 1, end - from - 1).Where(k => !k.Is("AS")).ToList();
-            if (source.Count < 2 || !(t[1].Text.Equals(source[source.Count - 1].Text, StringComparison.OrdinalIgnoreCase)
-                || t[1].Text.Equals(source[source.Count - 2].Text, StringComparison.OrdinalIgnoreCase))) return t;
+            int from = Top(t, "FROM", 3), join = Top(t, "JOIN", from), on = Top(t, "ON", join);
+            if (on < 0 || join != from + 4 || !t[join - 1].Is("INNER") || !t[1].Text.Equals(t[from + 1].Text, StringComparison.OrdinalIgnoreCase))
+                return t;
 
-            List<Tok> r = new List<Tok> { t[0] };
-            r.AddRange(source.Take(source.Count - 1));
-            r.Add(new Tok(TokKind.Word, "AS"));
-            r.Add(source[source.Count - 1]);
-            r.AddRange(t.GetRange(2, from - 2 + 1));
+            List<Tok> r = new List<Tok> { t[0], t[from + 1], new Tok(TokKind.Word, "AS"), t[from + 2] };
+            r.AddRange(t.GetRange(2, from - 1));
             r.AddRange(t.GetRange(join + 1, on - join - 1));
             r.Add(new Tok(TokKind.Word, "WHERE"));
-            r.Add(new Tok(TokKind.Sym, "("));
-            r.AddRange(t.GetRange(on + 1, (where < 0 ? t.Count : where) - on - 1));
-            r.Add(new Tok(TokKind.Sym, ")"));
-            if (where >= 0)
-            {
-                r.Add(new Tok(TokKind.Word, "AND"));
-                r.Add(new Tok(TokKind.Sym, "("));
-                r.AddRange(t.GetRange(where + 1, t.Count - where - 1));
-                r.Add(new Tok(TokKind.Sym, ")"));
-            }
+            r.AddRange(t.GetRange(on + 1, t.Count - on - 1));
             return r;
         }
 
