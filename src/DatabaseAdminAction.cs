@@ -102,7 +102,7 @@ namespace MELDADEX.APP.DB
 			// Titles are looked up through ResAppText on every call, so each call returns a new
 			// object in the current text. GetActionList uses this one when the database is up to
 			// date.
-			return new DatabaseAdminAction(DatabaseAdminActionEnum.None, 0, ResAppText.Text("TXT_ACTION_NONE"));
+			return new DatabaseAdminAction(DatabaseAdminActionEnum.None, ACTION_NONE, ResAppText.Text("TXT_ACTION_NONE"));
 		}
 
 		/// <summary>
@@ -110,7 +110,7 @@ namespace MELDADEX.APP.DB
 		/// </summary>
 		public static DatabaseAdminAction GetScriptAction()
 		{
-			return new DatabaseAdminAction(DatabaseAdminActionEnum.Script, 1, ResAppText.Text("TXT_ACTION_SCRIPT"));
+			return new DatabaseAdminAction(DatabaseAdminActionEnum.Script, ACTION_SCRIPT, ResAppText.Text("TXT_ACTION_SCRIPT"));
 		}
 
 		/// <summary>
@@ -120,7 +120,7 @@ namespace MELDADEX.APP.DB
 		{
 			// Install and upgrade are both resolved by GetActionScript from the stored version, so
 			// which one a caller gets depends on whether a version was found.
-			return new DatabaseAdminAction(DatabaseAdminActionEnum.Install, 2, ResAppText.Text("TXT_ACTION_INSTALL"));
+			return new DatabaseAdminAction(DatabaseAdminActionEnum.Install, ACTION_INSTALL, ResAppText.Text("TXT_ACTION_INSTALL"));
 		}
 
 		/// <summary>
@@ -128,7 +128,7 @@ namespace MELDADEX.APP.DB
 		/// </summary>
 		public static DatabaseAdminAction GetRemoveAction()
 		{
-			return new DatabaseAdminAction(DatabaseAdminActionEnum.Remove, 3, ResAppText.Text("TXT_ACTION_REMOVE"));
+			return new DatabaseAdminAction(DatabaseAdminActionEnum.Remove, ACTION_REMOVE, ResAppText.Text("TXT_ACTION_REMOVE"));
 		}
 
 		/// <summary>
@@ -136,7 +136,7 @@ namespace MELDADEX.APP.DB
 		/// </summary>
 		public static DatabaseAdminAction GetUpgradeAction()
 		{
-			return new DatabaseAdminAction(DatabaseAdminActionEnum.Upgrade, 4, ResAppText.Text("TXT_ACTION_UPGRADE"));
+			return new DatabaseAdminAction(DatabaseAdminActionEnum.Upgrade, ACTION_UPGRADE, ResAppText.Text("TXT_ACTION_UPGRADE"));
 		}
 	}
 

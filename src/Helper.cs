@@ -428,10 +428,10 @@ namespace MELDADEX.APP.DB
       // An exact search uses only the first field. A loose search tries the fields in order and
       // stops at the first one giving a single match.
       if (exact)
-        key = FindRecordKeyExact(scope, tableName,"ID", value, fields[0]);
+        key = FindRecordKeyExact(scope, tableName, DefaultKeyName, value, fields[0]);
       else
         for (int i = 0; (i < fields.Length) && (key == 0); i++)
-          key = FindRecordKeyLoose(scope, tableName, "ID",value, fields[i]);
+          key = FindRecordKeyLoose(scope, tableName, DefaultKeyName, value, fields[i]);
 
       return key;
     }

@@ -28,7 +28,7 @@ public class doSysAppData : doBase {
     /// </summary>
     public recSysAppData[] GetList(SqlDatabaseScope scope, int ID) {
       if(cmdReadList == null) {
-        cmdReadList = scope.Database.GetSqlStringCommand("SELECT Number, Text, Data FROM " + TableName(scope, "AppData") + " WHERE (ID = @ID) ORDER BY Number");
+        cmdReadList = scope.Database.GetSqlStringCommand("SELECT Number, Text, Data FROM " + TableName(scope) + " WHERE (ID = @ID) ORDER BY Number");
         cmdReadList.Parameters.AddRange(new SqlParameter[] {
             new SqlParameter("@ID", SqlDbType.Int)
         });
@@ -40,7 +40,7 @@ public class doSysAppData : doBase {
       List<recSysAppData> list = new List<recSysAppData>();
       recSysAppData rec;
 
-      using(SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdReadList), "AppData")) {
+      using(SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdReadList), table)) {
         while(dr.Read()) {
           rec = new recSysAppData();
           rec.Number = dr.GetByte("Number");
@@ -81,7 +81,7 @@ public class doSysAppData : doBase {
 
      list = new List<recSysAppData>();
 
-     using (SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdReadList), "CustomCaption"))
+     using (SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdReadList), tableCustomCaption))
      {
          while (dr.Read())
          {
@@ -102,7 +102,7 @@ public class doSysAppData : doBase {
     /// </summary>
     public recSysAppData Get(SqlDatabaseScope scope, int ID) {
       if(cmdRead == null) {
-        cmdRead = scope.Database.GetSqlStringCommand("SELECT Number, Text, Data FROM " + TableName(scope, "AppData") + " WHERE (ID = @ID) AND (Number = 0) ");
+        cmdRead = scope.Database.GetSqlStringCommand("SELECT Number, Text, Data FROM " + TableName(scope) + " WHERE (ID = @ID) AND (Number = 0) ");
         cmdRead.Parameters.AddRange(new SqlParameter[] {
             new SqlParameter("@ID", SqlDbType.Int)
         });
@@ -113,7 +113,7 @@ public class doSysAppData : doBase {
 
       recSysAppData rec = null;
 
-      using(SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdRead), "AppData")) {
+      using(SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdRead), table)) {
         if(dr.Read()) {
           rec = new recSysAppData();
           rec.Number = dr.GetByte("Number");
@@ -131,7 +131,7 @@ public class doSysAppData : doBase {
     /// </summary>
     public void Insert(SqlDatabaseScope scope, int ID, recSysAppData rec) {
       if(cmdInsert == null) {
-        string tableName = TableName(scope, "AppData");
+        string tableName = TableName(scope);
         cmdInsert = scope.Database.GetSqlStringCommand("if exists (SELECT * FROM " + tableName + " WHERE (ID = @ID) AND (Number = @Number)) UPDATE " + tableName + " SET Text = @Text, Data = @Data WHERE (ID = @ID) AND (Number = @Number) else INSERT INTO " + tableName + " (ID, Number, Text, Data) VALUES (@ID, @Number, @Text, @Data) ");
         cmdInsert.Parameters.AddRange(new SqlParameter[] {
           new SqlParameter("@ID", SqlDbType.Int), new SqlParameter("@Number", SqlDbType.TinyInt),
@@ -223,7 +223,7 @@ public class doSysAppData : doBase {
     /// </summary>
     public void Delete(SqlDatabaseScope scope, int ID, recSysAppData rec) {
       if(cmdDelete == null) {
-        cmdDelete = scope.Database.GetSqlStringCommand("DELETE FROM " + TableName(scope, "AppData") + " WHERE (ID = @ID) AND (Number = @Number) ");
+        cmdDelete = scope.Database.GetSqlStringCommand("DELETE FROM " + TableName(scope) + " WHERE (ID = @ID) AND (Number = @Number) ");
         cmdDelete.Parameters.AddRange(new SqlParameter[] {
             new SqlParameter("@ID", SqlDbType.Int), new SqlParameter("@Number", SqlDbType.TinyInt)
         });

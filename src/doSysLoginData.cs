@@ -46,7 +46,7 @@ namespace MELDADEX.APP.DB {
       List<recSysLoginData> list = new List<recSysLoginData>();
       recSysLoginData rec;
 
-      using(SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdReadList), "LoginData")) {
+      using(SmartDataReader dr = new SmartDataReader(scope.ExecuteReader(cmdReadList), table)) {
         while(dr.Read()) {
           rec = new recSysLoginData();
           rec.Type = dr.GetByte("Type");
