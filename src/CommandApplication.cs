@@ -83,8 +83,7 @@ namespace MELDADEX.APP.DB
       this.cmd_InsertImportCustomer.Parameters["@ID"].Value = 1006;
       this.cmd_InsertImportCustomer.Parameters["@Text"].Value = "customer import";
 
-      object o = this.cmd_InsertImportCustomer.ExecuteNonQuery();
-      return Convert.ToInt32(o);
+      return this.cmd_InsertImportCustomer.ExecuteNonQuery();
 
     }
 
@@ -118,8 +117,7 @@ namespace MELDADEX.APP.DB
       cmdUpdateTimeCard.Parameters.AddWithValue("@CashierID", cashierId);
       // With no card for the cashier, the SELECT yields NULL, and Convert.ToInt32 throws on
       // DBNull.
-      var result = Convert.ToInt32(cmdUpdateTimeCard.ExecuteScalar());
-      return result;
+      return Convert.ToInt32(cmdUpdateTimeCard.ExecuteScalar());
 
 
     }

@@ -95,7 +95,7 @@ namespace MELDADEX.APP.DB
             for (i = 0; i < parameterCount; i++)
             {
                 // Every parameter must implement ICloneable, or this cast throws.
-                clonedParameters[i] = (IDataParameter)((System.ICloneable)(object)original[i]).Clone();
+                clonedParameters[i] = (IDataParameter)((System.ICloneable)original[i]).Clone();
             }
 
             return clonedParameters;

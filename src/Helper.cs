@@ -597,7 +597,7 @@ namespace MELDADEX.APP.DB
             lastUsed = rd.GetInt32(2) + 1;
             // Example: Prefix "INV ", NoOfDigit 5, LastUsed 41 give "INV00042". A number longer
             // than NoOfDigit is not cut, so 123456 with 5 digits gives "INV123456".
-            nextNumber = prefix.Trim() + lastUsed.ToString(new string(Convert.ToChar("0"), noOfDigit));
+            nextNumber = prefix.Trim() + lastUsed.ToString(new string('0', noOfDigit));
           }
 
         // store last number

@@ -300,7 +300,7 @@ namespace MELDADEX.APP.DB
             if (!_reader.IsDBNull(ordinal))
                 return Convert.ToSingle(_reader.GetValue(ordinal));
 
-            return (float)0;
+            return 0;
         }
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace MELDADEX.APP.DB
             if (!_reader.IsDBNull(ordinal))
                 return Convert.ToDouble(_reader.GetValue(ordinal));
 
-            return (double)0;
+            return 0;
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace MELDADEX.APP.DB
         public bool CheckTable(System.Data.SqlClient.SqlConnection con, string strTableName)
         {
             SqlCommand cmd = new SqlCommand("SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[dbo].' + QUOTENAME(@TableName)) AND OBJECTPROPERTY(id, N'IsUserTable') = 1 ", con);
-            cmd.Parameters.AddWithValue("@TableName", (object)strTableName ?? string.Empty);
+            cmd.Parameters.AddWithValue("@TableName", strTableName ?? string.Empty);
             SqlDataReader dr = cmd.ExecuteReader();
 
             if (dr.HasRows == false)

@@ -21,7 +21,7 @@ namespace MELDADEX.APP.DB {
   /// so the table name comes from the first scope passed in.
   /// </summary>
   public class doSysLoginData : doBase {
-    private const string table = ("LoginData");
+    private const string table = "LoginData";
 
     private SqlCommand cmdReadList;
     private SqlCommand cmdInsert;
