@@ -18,7 +18,7 @@ namespace MELDADEX.APP.DB
 
             // Two threads can both miss and both discover. Both store an equivalent set, and the
             // later SetParameters replaces the earlier one.
-            if (CacheExit(command, database))
+            if (CacheExists(command, database))
             {
                 FastParameterCols(command, database);
                 return;
@@ -40,7 +40,7 @@ namespace MELDADEX.APP.DB
             cached_param.ReleaseAllParameters();
         }
 
-        bool CacheExit(IDbCommand command, SqlDatabase database)
+        bool CacheExists(IDbCommand command, SqlDatabase database)
         {
             return cached_param.HasParameterSet(database.Name, command);
         }

@@ -66,7 +66,7 @@ namespace MELDADEX.APP.DB
       using (var cn = new SqlConnection(_connectionString))
       {
         cn.Open();
-        roleMemberAndCurrentUser = m.ValidateRoleMember(cn);
+        roleMemberAndCurrentUser = commandApplication.ValidateRoleMember(cn);
         if (roleMemberAndCurrentUser.Item1 == 0)
           throw new System.Exception(@"Insufficient database privileges for user '" + roleMemberAndCurrentUser.Item2 + "', ensure required privileges to user.");
         else
@@ -671,6 +671,6 @@ namespace MELDADEX.APP.DB
     /// <summary>
     /// Shared holder for the role-check commands; each call points them at the caller's connection.
     /// </summary>
-    static CommandApplication m = new CommandApplication();
+    static CommandApplication commandApplication = new CommandApplication();
   }
 }
