@@ -285,10 +285,10 @@ public class doSysAppData : doBase {
     }
 
     /// <summary>
-    /// The default resolves the AppData table.
+    /// Resolves the AppData table.
     /// </summary>
-    private static string TableName(SqlDatabaseScope scope, string tableName = table) {
-      return Helper.GetSysTableName(scope, tableName);
+    private static string TableName(SqlDatabaseScope scope) {
+      return Helper.GetSysTableName(scope, table);
     }
   }
 }
